@@ -1,0 +1,22 @@
+using System.Runtime.Serialization.Json;
+using System.Security.Cryptography;
+
+using Bribetro.LostArkManager.VoiceInstall;
+
+namespace Bribetro.LostArkManager.VoiceUpdate
+{
+    /// <summary>
+    /// Returns unverified bytes; VoiceManifestV2Service verifies them before saving.
+    /// </summary>
+    internal interface IVoiceManifestV2Transport
+    {
+        byte[] Fetch(System.Threading.CancellationToken cancellationToken);
+    }
+
+    internal enum VoiceManifestV2SourceKind
+    {
+        Network,
+        Cache,
+        Unavailable
+    }
+}
