@@ -300,7 +300,7 @@ namespace Bribetro.LostArkManager.FontUpdate
             return FontUpdateDownloadSelection.Mint(
                 Get(componentId),
                 2026081504L,
-                "1C68DAC9040B4CCC1402108DDA48A6E92BD43759D249D615CD1059003AC9FCA8",
+                "7E6D9E644A258271C585643061EADC745628822945290E35E8DCCB3AEA21E967",
                 this);
         }
         internal Bribetro.LostArkManager.Phase2c.InstallCatalogV3 PinnedCatalog { get { return pinnedCatalog; } }
@@ -494,7 +494,7 @@ namespace Bribetro.LostArkManager.FontUpdate
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 FontUpdateClientState state = stateStore == null
-                    ? new FontUpdateClientState(2026081504L, "1C68DAC9040B4CCC1402108DDA48A6E92BD43759D249D615CD1059003AC9FCA8", false, null)
+                    ? new FontUpdateClientState(2026081504L, "7E6D9E644A258271C585643061EADC745628822945290E35E8DCCB3AEA21E967", false, null)
                     : stateStore.Load();
                 // An unreadable stored state would lose the highest-seen ordinal, so the check
                 // falls back rather than accept a manifest that may be a rollback.

@@ -13,7 +13,7 @@ namespace Bribetro.LostArkManager.Phase2c
     internal static class CatalogV3Loader
     {
         internal const int MaximumCatalogBytes = 262144;
-        internal const string ExpectedEmbeddedCatalogSha256 = "1C68DAC9040B4CCC1402108DDA48A6E92BD43759D249D615CD1059003AC9FCA8";
+        internal const string ExpectedEmbeddedCatalogSha256 = "7E6D9E644A258271C585643061EADC745628822945290E35E8DCCB3AEA21E967";
         /// <summary>
         /// Holds the catalog reference plus a copy of every scalar setting taken at pin time, so
         /// later changes to the live object can be detected.

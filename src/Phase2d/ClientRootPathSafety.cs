@@ -43,7 +43,7 @@ namespace Bribetro.LostArkManager.Phase2d {
             }
             string fullPath = Path.GetFullPath(value);
             string root = Path.GetPathRoot(fullPath);
-            if (!string.IsNullOrEmpty(root) && root.Length == 3 && char.IsLetter(root[0]) && root[1] == ':'
+            if (IsUnixRoot(root) || !string.IsNullOrEmpty(root) && root.Length == 3 && char.IsLetter(root[0]) && root[1] == ':'
                 && (root[2] == Path.DirectorySeparatorChar || root[2] == Path.AltDirectorySeparatorChar)) {
                 string trimmed = fullPath.TrimEnd(new char[] { '\\', '/' });
                 if (string.Equals(trimmed, root.TrimEnd(new char[] { '\\', '/' }), StringComparison.OrdinalIgnoreCase)) return root;
@@ -75,7 +75,7 @@ namespace Bribetro.LostArkManager.Phase2d {
             RejectUnsafeSegments(value);
             string fullPath = Path.GetFullPath(value);
             string root = Path.GetPathRoot(fullPath);
-            if (string.IsNullOrEmpty(root) || root.Length != 3 || !char.IsLetter(root[0]) || root[1] != ':' || (root[2] != Path.DirectorySeparatorChar && root[2] != Path.AltDirectorySeparatorChar)) {
+            if (!IsUnixRoot(root) && (string.IsNullOrEmpty(root) || root.Length != 3 || !char.IsLetter(root[0]) || root[1] != ':' || (root[2] != Path.DirectorySeparatorChar && root[2] != Path.AltDirectorySeparatorChar))) {
                 throw new InvalidDataException("只接受本地盘符绝对路径");
             }
             string trimmed = fullPath.TrimEnd(new char[] { '\\', '/' });
@@ -85,6 +85,13 @@ namespace Bribetro.LostArkManager.Phase2d {
             }
             if (isDriveRoot) return root;
             return fullPath.TrimEnd(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
+        }
+
+        /// <summary>
+        /// Where the directory separator is '/', the file-system root "/" stands in for a drive root.
+        /// </summary>
+        internal static bool IsUnixRoot(string root) {
+            return Path.DirectorySeparatorChar == '/' && string.Equals(root, "/", StringComparison.Ordinal);
         }
 
         private static void RejectUnsafeSegments(string value) {

@@ -69,7 +69,7 @@ namespace Bribetro.LostArkManager.Phase2d
 
     internal enum SplashMode
     {
-        Art,
+        Loading,
         Status,
         Update
     }

@@ -23,10 +23,10 @@ namespace Bribetro.LostArkManager.Phase2d
         internal const string FontSchemaResource = "Bribetro.Manager.CatalogSchemaV3";
 
         internal const string ExpectedFontSchemaSha256 =
-            "268AE005C0BFB664CB93CF224A078376FE62D2915D88D82EEC30DCAC1E6B3ADA";
+            "05685F6ECB06666280EF5B6F8C3A4DBAC3336349CDE310C38A395EA21BE41B7B";
 
         internal const string ExpectedChibiSha256 =
-            "D1E54C0AD4722518A5EEB0277DE42A1D8990B364458E52910E5972BD24F863BF";
+            "FA13717A486E526F963C780F63C73C755F6D7D8E63E6E62736017FA7A48A85BC";
 
         // Exact whitelist of production embedded resources (anything else is hostile).
         private static readonly string[] ProductionResources = new string[]
@@ -103,7 +103,7 @@ namespace Bribetro.LostArkManager.Phase2d
             }
         }
 
-        private static byte[] ReadBytes(string name, int maximumBytes)
+        internal static byte[] ReadBytes(string name, int maximumBytes)
         {
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
             {

@@ -80,7 +80,7 @@ namespace Bribetro.LostArkManager.UI
             fittedFont = ReferenceEquals(candidate, designFont) ? null : candidate;
         }
 
-        private static void DrawHistoryGlyph(Graphics graphics, Rectangle bounds, Color color)
+        internal static void DrawHistoryGlyph(Graphics graphics, Rectangle bounds, Color color)
         {
             // The glyph is drawn in a 16x16 design space scaled to bounds. Save and Restore keep
             // that transform from affecting the text drawn afterwards.
