@@ -127,6 +127,7 @@ namespace Bribetro.LostArkManager.Phase2d
             Form form = Control.FromHandle(handle) as Form;
             if (form == null) return false;
             Image previous = form.BackgroundImage;
+            form.BackColor = SplashDrawing.Background;
             form.BackgroundImageLayout = ImageLayout.None;
             form.BackgroundImage = new Bitmap(frame);
             if (previous != null) previous.Dispose();
