@@ -186,7 +186,7 @@ namespace Bribetro.LostArkManager.UI
             Run(Phase2dViewState.CheckingVoice, Phase2dOperationKind.None, delegate
             {
                 jobs.CheckVoice(CancellationToken.None, mode);
-                return jobs.DescribeVoice();
+                return "语音检查完成";
             });
         }
 
