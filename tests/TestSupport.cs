@@ -40,14 +40,15 @@ namespace Bribetro.LostArkManager.Tests
         private static readonly RSACryptoServiceProvider Rsa = new RSACryptoServiceProvider(3072);
         private static readonly RSACryptoServiceProvider Other = new RSACryptoServiceProvider(3072);
 
-        internal static byte[] Modulus { get { return Rsa.ExportParameters(false).Modulus; } }
-        internal static byte[] Exponent { get { return Rsa.ExportParameters(false).Exponent; } }
+        internal static byte[] Modulus { get { lock (Rsa) return Rsa.ExportParameters(false).Modulus; } }
+        internal static byte[] Exponent { get { lock (Rsa) return Rsa.ExportParameters(false).Exponent; } }
         internal static FontUpdateRsaPublicKey FontKey() { return new FontUpdateRsaPublicKey(KeyId, Modulus, Exponent); }
 
         internal static byte[] Sign(string payloadJson, bool otherKey = false, string keyId = KeyId)
         {
             byte[] payload = Encoding.UTF8.GetBytes(payloadJson);
-            byte[] signature = (otherKey ? Other : Rsa).SignData(payload, CryptoConfig.MapNameToOID("SHA256"));
+            byte[] signature;
+            lock (Rsa) signature = (otherKey ? Other : Rsa).SignData(payload, CryptoConfig.MapNameToOID("SHA256"));
             return Encoding.UTF8.GetBytes("{\"keyId\":\"" + keyId + "\",\"payload\":\"" + Convert.ToBase64String(payload) + "\",\"signature\":\"" + Convert.ToBase64String(signature) + "\"}");
         }
 
