@@ -67,7 +67,6 @@ namespace Bribetro.LostArkManager.Tests
         internal byte[] Content;
         internal string ETag = "\"v1\"";
         internal bool IgnoreRange;
-        internal Func<DownloadSourceKind, DownloadTransportException> FailWith;
         internal Action<DownloadControl, long> DuringBody;
         internal DownloadSourceKind Source = DownloadSourceKind.R2;
         internal int Opens;
@@ -79,11 +78,6 @@ namespace Bribetro.LostArkManager.Tests
             Opens++;
             LastOffset = resumeOffset;
             LastIfRange = ifRange;
-            if (FailWith != null)
-            {
-                DownloadTransportException failure = FailWith(Source);
-                if (failure != null) throw failure;
-            }
             if (resumeOffset > 0 && !IgnoreRange && ifRange == ETag)
             {
                 byte[] rest = new byte[Content.Length - resumeOffset];
@@ -109,6 +103,18 @@ namespace Bribetro.LostArkManager.Tests
                 if (read > 0) after(Position);
                 return read;
             }
+        }
+    }
+
+    /// <summary>Serves whole objects by their SHA-256, like the content-addressed download hosts.</summary>
+    internal sealed class MapTransport : IDownloadTransport
+    {
+        private readonly System.Collections.Generic.Dictionary<string, byte[]> served;
+        internal MapTransport(System.Collections.Generic.Dictionary<string, byte[]> value) { served = value; }
+        public DownloadResponse Open(DownloadSpec spec, long resumeOffset, string ifRange, DownloadControl control)
+        {
+            byte[] bytes = served[spec.ExpectedSha256];
+            return new DownloadResponse(200, bytes.Length, "", "", "\"x\"", null, new MemoryStream(bytes));
         }
     }
 

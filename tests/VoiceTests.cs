@@ -72,17 +72,6 @@ namespace Bribetro.LostArkManager.Tests
             internal Processes(List<ClientProcessSnapshot> value) { running = value; }
             public IEnumerable<ClientProcessSnapshot> EnumerateProcesses() { return running; }
         }
-
-        private sealed class MapTransport : IDownloadTransport
-        {
-            private readonly Dictionary<string, byte[]> served;
-            internal MapTransport(Dictionary<string, byte[]> value) { served = value; }
-            public DownloadResponse Open(DownloadSpec spec, long resumeOffset, string ifRange, DownloadControl control)
-            {
-                byte[] bytes = served[spec.ExpectedSha256];
-                return new DownloadResponse(200, bytes.Length, "", "", "\"x\"", null, new MemoryStream(bytes));
-            }
-        }
     }
 
     public class VoiceManifestAndScanTests

@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Windows.Forms;
+using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Update;
+using Xunit;
+
+namespace Bribetro.LostArkManager.Tests
+{
+    public class HostTests
+    {
+        [Fact]
+        public void PathChecksAcceptAbsolutePathsHereAndStillRefuseDotDotAndRelativePaths()
+        {
+            string root = Path.GetFullPath(Path.GetTempPath());
+            Assert.Equal(root.TrimEnd('/'), ClientRootPathSafety.NormalizeLocalAbsolutePath(root, false));
+            Assert.Equal(root.TrimEnd('/'), SelfUpdatePathSafety.RequireLocalAbsoluteShape(root, "root"));
+            Assert.Equal("/", ClientRootPathSafety.NormalizeFixedDriveRoot("/"));
+            Assert.Throws<InvalidDataException>(() => ClientRootPathSafety.NormalizeLocalAbsolutePath(root + "/a/../b", false));
+            Assert.Throws<InvalidDataException>(() => SelfUpdatePathSafety.RequireLocalAbsoluteShape("relative/path", "root"));
+            Assert.Throws<InvalidDataException>(() => ClientRootPathSafety.NormalizeLocalAbsolutePath("/", false));
+        }
+
+        [Fact]
+        public void TheSplashGoesThroughTheUpdateDownloadStates()
+        {
+            using (SplashForm splash = new SplashForm())
+            {
+                bool cancelled = false;
+                splash.Show();
+                splash.BeginUpdateDownload(delegate { cancelled = true; });
+                splash.SetDownloadProgress(512, 1024);
+                splash.HideUpdateCancel();
+                splash.EndUpdateDownload();
+                splash.SetStatus("done");
+                Application.DoEvents();
+                Assert.False(cancelled);
+                Assert.NotNull(splash.BackgroundImage);
+            }
+        }
+    }
+}
