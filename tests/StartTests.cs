@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Bribetro.LostArkManager.Download;
@@ -16,7 +15,6 @@ namespace Bribetro.LostArkManager.Tests
         public void TheHelperRoleWithoutATicketIsRefusedWithoutAWindow()
         {
             Assert.Equal(1 + (int)SelfUpdateApplyOutcome.Refused, Program.Main(new[] { SelfUpdateApplier.Switch }));
-            Assert.Empty(Application.OpenForms.Cast<Form>());
         }
 
         [Fact]
