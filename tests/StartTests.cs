@@ -14,7 +14,18 @@ namespace Bribetro.LostArkManager.Tests
         [Fact]
         public void TheHelperRoleWithoutATicketIsRefusedWithoutAWindow()
         {
-            Assert.Equal(1 + (int)SelfUpdateApplyOutcome.Refused, Program.Main(new[] { SelfUpdateApplier.Switch }));
+            string saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            using (TempDir dir = new TempDir())
+            {
+                // The helper reads the per-user update folder; an empty one here has no ticket.
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir.Root);
+                try
+                {
+                    Assert.StartsWith(dir.Root, SelfUpdatePaths.CreateProduction().UpdateRoot);
+                    Assert.Equal(1 + (int)SelfUpdateApplyOutcome.Refused, Program.Main(new[] { SelfUpdateApplier.Switch }));
+                }
+                finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved); }
+            }
         }
 
         [Fact]

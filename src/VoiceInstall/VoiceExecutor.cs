@@ -502,7 +502,10 @@ namespace Bribetro.LostArkManager.VoiceInstall
             journal.Write(new VoiceJournalRecord { Operation = operation, RelativePath = rel, Step = VoiceJournalStep.MetaIntentWritten, TargetSha256 = sha, TargetBytes = bytes, OriginalSha256 = record.OriginalSha256, OriginalBytes = Math.Max(0L, record.OriginalBytes) });
         }
 
-        /// <summary>Journals a step before it is carried out, and reports the previous one as done.</summary>
+        /// <summary>
+        /// Journals a step before it is carried out; a Meta step follows the sidecar write it names,
+        /// so it counts as done at once.
+        /// </summary>
         private void Step(VoiceJournalOperation operation, string rel, VoiceJournalStep step, VoiceRecoveryRecord record, VoiceManifestFileV2 file)
         {
             journal.Write(new VoiceJournalRecord
