@@ -195,6 +195,21 @@ namespace Bribetro.LostArkManager.Tests
         }
 
         [Fact]
+        public void AStoppedRestoreIsRecovered()
+        {
+            using (VoiceFixture f = new VoiceFixture())
+            {
+                f.Use();
+                VoiceExecutor executor = f.Executor();
+                executor.AfterStep = delegate (VoiceJournalOperation op, VoiceJournalStep step) { if (step == VoiceJournalStep.LiveReplacePending) throw new OperationCanceledException("stop"); };
+                Assert.Throws<OperationCanceledException>(() => executor.Restore(f.Scan()));
+                Assert.Equal(1, f.Executor().Recover().Recovered);
+                Assert.Equal("russian greeting", f.Read("npc/greeting_001.bnk"));
+                Assert.Empty(f.Scan().Conflicts);
+            }
+        }
+
+        [Fact]
         public void RestoreReportsAFileChangedAfterUseAndLeavesIt()
         {
             using (VoiceFixture f = new VoiceFixture())

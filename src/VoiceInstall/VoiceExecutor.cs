@@ -193,6 +193,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
             if (record != null)
             {
                 RemoveStages(record.RelativePath);
+                if (record.Operation != VoiceJournalOperation.Update && FinishRelease(record.RelativePath)) report.Recovered++;
                 report.Notes.Add("中断的" + record.Operation + "（" + record.RelativePath + "，" + record.Step + "）已处理");
             }
             else if (status == "corrupt") report.Notes.Add("损坏的语音操作日志已丢弃");
@@ -417,6 +418,29 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 default:
                     return false;
             }
+        }
+
+        /// <summary>
+        /// Rolls a stopped restore or retire forward once its file step is done: an added file
+        /// already gone, or the original already back, leaves only the sidecar (and backup) to drop.
+        /// </summary>
+        private bool FinishRelease(string relativePath)
+        {
+            VoiceRecoveryEntry entry = store.ReadRecord(relativePath);
+            if (entry == null || entry.Damaged || entry.Record == null) return false;
+            VoiceRecoveryRecord record = entry.Record;
+            string live = Paths.LivePathFor(relativePath);
+            bool liveExists = File.Exists(live);
+            if (!record.HadOriginal && !liveExists)
+            {
+                store.DeleteRecord(relativePath);
+                return true;
+            }
+            if (!record.HadOriginal || !liveExists || VoiceFileDigest.Sha256Of(live) != record.OriginalSha256) return false;
+            string backup = Paths.BackupPathFor(record.BackupRelPath ?? relativePath);
+            if (File.Exists(backup)) File.Delete(backup);
+            store.DeleteRecord(relativePath);
+            return true;
         }
 
         /// <summary>Drops a record whose live file is still the original, with its backup copy.</summary>
