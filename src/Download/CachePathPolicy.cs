@@ -45,8 +45,7 @@ namespace Bribetro.LostArkManager.Download
 
         internal static string GetDefaultRoot()
         {
-            return Path.Combine(Path.Combine(Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRIBETRO"), "LostArkManager"), "cache");
+            return Update.VerifiedManifestFiles.ProductionDirectory("cache");
         }
 
         internal static bool IsSimpleFileName(string fileName)

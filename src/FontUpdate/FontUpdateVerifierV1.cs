@@ -106,8 +106,7 @@ namespace Bribetro.LostArkManager.FontUpdate
 
         internal static FileFontUpdateStateStore CreateProduction()
         {
-            return new FileFontUpdateStateStore(Path.Combine(Path.Combine(Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRIBETRO"), "LostArkManager"), "font-update-state.v1"));
+            return new FileFontUpdateStateStore(Update.VerifiedManifestFiles.ProductionDirectory("font-update-state.v1"));
         }
 
         public FontUpdateClientState Load()

@@ -33,8 +33,7 @@ namespace Bribetro.LostArkManager.Install
 
         internal static string GetDefaultBackupRoot()
         {
-            return Path.Combine(Path.Combine(Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRIBETRO"), "LostArkManager"), "font-backup");
+            return Update.VerifiedManifestFiles.ProductionDirectory("font-backup");
         }
 
         internal FontInstallPaths PrepareClient(string explicitClientRoot)

@@ -62,6 +62,7 @@ namespace Bribetro.LostArkManager.Update
             highestPath = Path.Combine(root, "highest-ordinal.v1");
         }
 
+        /// <summary>A folder under LocalApplicationData\BRIBETRO\LostArkManager.</summary>
         internal static string ProductionDirectory(string name)
         {
             return Path.Combine(Path.Combine(Path.Combine(

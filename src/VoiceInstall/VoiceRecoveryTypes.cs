@@ -34,8 +34,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
 
         internal static VoiceRecoveryPaths CreateProduction(string clientRoot)
         {
-            return new VoiceRecoveryPaths(clientRoot, Path.Combine(Path.Combine(Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRIBETRO"), "LostArkManager"), "voice"));
+            return new VoiceRecoveryPaths(clientRoot, Update.VerifiedManifestFiles.ProductionDirectory("voice"));
         }
 
         internal string ClientRoot { get; private set; }
