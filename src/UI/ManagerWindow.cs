@@ -34,6 +34,7 @@ namespace Bribetro.LostArkManager.UI
         private string fontComponent = ManagerJobs.SimplifiedFont;
         private DownloadPlanRunner download;
         private DownloadPlanProjection downloadPlan;
+        private string fontText = string.Empty, voiceText = string.Empty;
 
         internal ManagerWindow(Phase2dResourceBundle bundle) : this(ManagerJobs.CreateProduction(bundle)) { }
 
@@ -140,7 +141,7 @@ namespace Bribetro.LostArkManager.UI
             traditional.MidnightSelected = componentId == ManagerJobs.TraditionalFont;
             simplified.Invalidate();
             traditional.Invalidate();
-            UpdateView();
+            if (jobs.FontCheck != null) Run(Phase2dViewState.CheckingFont, Phase2dOperationKind.None, delegate { return "已选择" + (simplified.MidnightSelected ? simplified.Text : traditional.Text); });
         }
 
         private void CheckFont()
@@ -287,7 +288,13 @@ namespace Bribetro.LostArkManager.UI
             {
                 string message;
                 bool failed = false;
-                try { message = work(); }
+                try
+                {
+                    message = work();
+                    // The font line hashes the game's font, so it is worked out here, off the UI thread.
+                    fontText = jobs.ClientRoot == null ? "需要先选择游戏目录" : jobs.DescribeFont(fontComponent);
+                    voiceText = jobs.ClientRoot == null ? string.Empty : jobs.DescribeVoice();
+                }
                 catch (Exception exception)
                 {
                     failed = true;
@@ -330,8 +337,8 @@ namespace Bribetro.LostArkManager.UI
             bool paused = state == Phase2dViewState.PausedFont || state == Phase2dViewState.PausedVoice;
             bool folder = jobs.ClientRoot != null;
             folderLabel.Text = folder ? jobs.ClientRoot : "未找到游戏目录";
-            fontLabel.Text = folder ? jobs.DescribeFont(fontComponent) : "需要先选择游戏目录";
-            voiceLabel.Text = folder ? jobs.DescribeVoice() : string.Empty;
+            fontLabel.Text = fontText;
+            voiceLabel.Text = voiceText;
             chooseFolder.Enabled = idle;
             simplified.Enabled = traditional.Enabled = idle;
             checkFont.Enabled = idle && folder;
