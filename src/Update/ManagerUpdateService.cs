@@ -31,21 +31,10 @@ namespace Bribetro.LostArkManager.Update
         internal string Reason = string.Empty;
     }
 
-    internal sealed class HttpManagerManifestV1Transport : IManagerManifestV1Transport
+    internal sealed class HttpManagerManifestV1Transport : SignedManifestHttpTransport, IManagerManifestV1Transport
     {
         internal const string ExpectedUrl = "https://updates.example/lostark-manager/manager/update/v1/stable.json";
-        internal const string ExpectedHost = "updates.example";
-        private readonly Uri stableUri;
-
-        internal HttpManagerManifestV1Transport()
-        {
-            stableUri = SignedManifestHttpCore.ValidateStableManifestUrl(ExpectedUrl, ExpectedUrl, ExpectedHost);
-        }
-
-        public byte[] Fetch(CancellationToken cancellationToken)
-        {
-            return SignedManifestFetch.Fetch(stableUri, ExpectedUrl, "BRIBETRO-LostArk-Manager/manager-update-v1", cancellationToken);
-        }
+        internal HttpManagerManifestV1Transport() : base(ExpectedUrl, "BRIBETRO-LostArk-Manager/manager-update-v1") { }
     }
 
     /// <summary>

@@ -46,6 +46,27 @@ namespace Bribetro.LostArkManager.Update
         private static Exception Error(string message) { return new IOException(message); }
     }
 
+    /// <summary>A transport that fetches one signed manifest from its fixed updates.example address.</summary>
+    internal abstract class SignedManifestHttpTransport
+    {
+        internal const string ExpectedHost = "updates.example";
+        private readonly string expectedUrl;
+        private readonly string userAgent;
+        private readonly Uri stableUri;
+
+        protected SignedManifestHttpTransport(string expectedUrlValue, string userAgentValue)
+        {
+            expectedUrl = expectedUrlValue;
+            userAgent = userAgentValue;
+            stableUri = SignedManifestHttpCore.ValidateStableManifestUrl(expectedUrl, expectedUrl, ExpectedHost);
+        }
+
+        public byte[] Fetch(CancellationToken cancellationToken)
+        {
+            return SignedManifestFetch.Fetch(stableUri, expectedUrl, userAgent, cancellationToken);
+        }
+    }
+
     /// <summary>
     /// The on-disk copy of the last verified manifest envelope and the highest ordinal seen. The
     /// caller verifies what it reads back; save failures only lose the cache.

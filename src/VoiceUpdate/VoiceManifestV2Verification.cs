@@ -34,21 +34,10 @@ namespace Bribetro.LostArkManager.VoiceUpdate
         }
     }
 
-    internal sealed class HttpVoiceManifestV2Transport : IVoiceManifestV2Transport
+    internal sealed class HttpVoiceManifestV2Transport : SignedManifestHttpTransport, IVoiceManifestV2Transport
     {
         internal const string ExpectedUrl = "https://updates.example/lostark-manager/voice/update/v2/stable.json";
-        internal const string ExpectedHost = "updates.example";
-        private readonly Uri stableUri;
-
-        internal HttpVoiceManifestV2Transport()
-        {
-            stableUri = SignedManifestHttpCore.ValidateStableManifestUrl(ExpectedUrl, ExpectedUrl, ExpectedHost);
-        }
-
-        public byte[] Fetch(CancellationToken cancellationToken)
-        {
-            return SignedManifestFetch.Fetch(stableUri, ExpectedUrl, "BRIBETRO-LostArk-Manager/voice-update-v2", cancellationToken);
-        }
+        internal HttpVoiceManifestV2Transport() : base(ExpectedUrl, "BRIBETRO-LostArk-Manager/voice-update-v2") { }
     }
 
     /// <summary>
