@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Windows.Forms;
 using Bribetro.LostArkManager.Phase2d;
 using Bribetro.LostArkManager.Update;
 using Xunit;
@@ -27,13 +26,15 @@ namespace Bribetro.LostArkManager.Tests
             using (SplashForm splash = new SplashForm())
             {
                 bool cancelled = false;
-                splash.Show();
+                // The handle is made without showing the splash: showing starts its reveal and
+                // animation timers, and a pump could then be kept busy by frames slower than the
+                // timer. Each call below draws its own frame, so no message pump is needed.
+                GC.KeepAlive(splash.Handle);
                 splash.BeginUpdateDownload(delegate { cancelled = true; });
                 splash.SetDownloadProgress(512, 1024);
                 splash.HideUpdateCancel();
                 splash.EndUpdateDownload();
                 splash.SetStatus("done");
-                Application.DoEvents();
                 Assert.False(cancelled);
                 Assert.NotNull(splash.BackgroundImage);
             }
