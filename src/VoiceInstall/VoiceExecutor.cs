@@ -307,12 +307,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
             if (retired.Action == VoiceRetireAction.Delete)
             {
                 if (record.HadOriginal) return VoiceRetireItemOutcome.Skipped;
-                Begin(VoiceJournalOperation.Retire, rel, null, 0L, record);
-                Step(VoiceJournalOperation.Retire, rel, VoiceJournalStep.LiveReplacePending, record, null);
-                File.Delete(live);
-                Step(VoiceJournalOperation.Retire, rel, VoiceJournalStep.MetaManagedPending, record, null);
-                store.DeleteRecord(rel);
-                journal.Clear();
+                DeleteAddedFile(VoiceJournalOperation.Retire, record, live);
                 return VoiceRetireItemOutcome.Deleted;
             }
             return PutBackOriginal(VoiceJournalOperation.Retire, record, live) ? VoiceRetireItemOutcome.RestoredOriginal : VoiceRetireItemOutcome.Skipped;
@@ -344,17 +339,24 @@ namespace Bribetro.LostArkManager.VoiceInstall
                     return VoiceRestoreItemOutcome.CanceledPendingInstall;
                 case VoiceRestoreAction.DeleteAddedFile:
                     if (!liveExists || effective.HadOriginal || liveSha != effective.LastWrittenSha256) return VoiceRestoreItemOutcome.Conflict;
-                    Begin(VoiceJournalOperation.Restore, rel, null, 0L, effective);
-                    Step(VoiceJournalOperation.Restore, rel, VoiceJournalStep.LiveReplacePending, effective, null);
-                    File.Delete(live);
-                    Step(VoiceJournalOperation.Restore, rel, VoiceJournalStep.MetaManagedPending, effective, null);
-                    store.DeleteRecord(rel);
-                    journal.Clear();
+                    DeleteAddedFile(VoiceJournalOperation.Restore, effective, live);
                     return VoiceRestoreItemOutcome.Deleted;
                 default:
                     if (liveExists && liveSha != effective.LastWrittenSha256) return VoiceRestoreItemOutcome.Conflict;
                     return PutBackOriginal(VoiceJournalOperation.Restore, effective, live) ? VoiceRestoreItemOutcome.Restored : VoiceRestoreItemOutcome.Conflict;
             }
+        }
+
+        /// <summary>Deletes a file the manager added (no original), journaled, then drops its sidecar.</summary>
+        private void DeleteAddedFile(VoiceJournalOperation operation, VoiceRecoveryRecord record, string live)
+        {
+            string rel = record.RelativePath;
+            Begin(operation, rel, null, 0L, record);
+            Step(operation, rel, VoiceJournalStep.LiveReplacePending, record, null);
+            File.Delete(live);
+            Step(operation, rel, VoiceJournalStep.MetaManagedPending, record, null);
+            store.DeleteRecord(rel);
+            journal.Clear();
         }
 
         /// <summary>Puts the verified backup back over the live file, then drops backup and sidecar.</summary>
