@@ -135,6 +135,16 @@ namespace Bribetro.LostArkManager.Tests
                 SelfUpdateStartupResult result = SelfUpdateStartup.OnStartup(s.Paths, new TestHost { Self = s.Target, Version = "6.5.9" });
                 Assert.Equal(SelfUpdateStartupOutcome.RecoveredConsumedAfterReplace, result.Outcome);
                 Assert.Equal("new manager", File.ReadAllText(s.Target));
+                // The next start sweeps the confirmed ticket; a leftover it cannot delete keeps the
+                // ticket and blocks a new update until a later start finishes the sweep.
+                TestHost next = new TestHost { Self = s.Target, Version = "6.5.9" };
+                SelfUpdateStartupResult kept = SelfUpdateStartup.OnStartup(s.Paths, next, new SelfUpdateTestHooks { BlockDelete = path => path.EndsWith(".old", StringComparison.Ordinal) });
+                Assert.False(kept.CleanupComplete);
+                Assert.True(kept.BlocksNewUpdate);
+                Assert.True(File.Exists(s.Paths.TicketPath));
+                SelfUpdateStartupResult swept = SelfUpdateStartup.OnStartup(s.Paths, next);
+                Assert.True(swept.CleanupComplete);
+                Assert.False(swept.BlocksNewUpdate);
             }
         }
 

@@ -842,9 +842,9 @@ namespace Bribetro.LostArkManager.Download
 
         internal void ResetForResume()
         {
-            // Only a pause can be cleared; a cancel is final.
-            if (IsCancellationRequested) throw new InvalidOperationException("已取消的下载不能继续");
-            Interlocked.Exchange(ref requestState, 0);
+            // Only a pause can be cleared; a cancel is final. One exchange checks and clears, so a
+            // cancel arriving in between is never overwritten.
+            if (Interlocked.CompareExchange(ref requestState, 0, 1) == 2) throw new InvalidOperationException("已取消的下载不能继续");
         }
 
         internal void ThrowIfInterrupted()

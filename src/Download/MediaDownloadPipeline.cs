@@ -131,6 +131,8 @@ internal sealed class DownloadPlanRunner : IDisposable {
             // A transport that can use two sources keeps per-operation state, which is cleared at
             // the start of each run.
             if (dual != null) dual.ResetForOperation();
+            // The control of an earlier run is disposed as in Resume; no worker uses it any more.
+            if (control != null) control.Dispose();
             control = new DownloadControl();
             state = DownloadRunState.Preparing;
             StartWorkerLocked();

@@ -38,7 +38,12 @@ namespace Bribetro.LostArkManager.FontUpdate
             }
             try {
                 if (!File.Exists(path)) {
-                    return FontLocalTargetState.Absent();
+                    // File.Exists is false on an unreadable folder too; only a file that is really
+                    // missing is Absent, and any other answer of GetAttributes is Unknown.
+                    try { File.GetAttributes(path); }
+                    catch (FileNotFoundException) { return FontLocalTargetState.Absent(); }
+                    catch (DirectoryNotFoundException) { return FontLocalTargetState.Absent(); }
+                    return FontLocalTargetState.Unknown;
                 }
                 var info = new FileInfo(path);
                 // Links and junctions are not followed, so a redirected file is never hashed.

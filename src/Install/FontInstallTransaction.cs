@@ -604,6 +604,14 @@ namespace Bribetro.LostArkManager.Install
 
         internal List<string> Read(FontInstallPaths paths)
         {
+            bool unreadable;
+            return Read(paths, out unreadable);
+        }
+
+        /// <summary>unreadable is set when the ledger exists but could not be read now.</summary>
+        private List<string> Read(FontInstallPaths paths, out bool unreadable)
+        {
+            unreadable = false;
             List<string> values = new List<string>();
             if (!File.Exists(paths.WrittenLedgerPath)) return values;
             try
@@ -641,10 +649,12 @@ namespace Bribetro.LostArkManager.Install
             }
             catch (IOException)
             {
+                unreadable = true;
                 return new List<string>();
             }
             catch (UnauthorizedAccessException)
             {
+                unreadable = true;
                 return new List<string>();
             }
             catch (DecoderFallbackException)
@@ -656,8 +666,11 @@ namespace Bribetro.LostArkManager.Install
         internal void Add(FontInstallPaths paths, string sha256)
         {
             if (string.IsNullOrEmpty(sha256) || !ShaPattern.IsMatch(sha256)) return;
-            List<string> values = Read(paths);
-            if (values.Contains(sha256)) return;
+            bool unreadable;
+            List<string> values = Read(paths, out unreadable);
+            // A ledger that is locked or unreadable now is kept as it is, not rewritten with this
+            // one hash.
+            if (unreadable || values.Contains(sha256)) return;
             values.Add(sha256);
             while (values.Count > MaximumEntries) values.RemoveAt(0);
             StringBuilder builder = new StringBuilder(Magic).Append('\n');

@@ -312,7 +312,8 @@ namespace Bribetro.LostArkManager.VoiceInstall
             VoiceScanItem item = new VoiceScanItem();
             item.RelativePath = retired.RelativePath;
             item.Managed = !entry.Damaged;
-            if (entry.Damaged)
+            // A null record is treated like a damaged sidecar, as in ProjectRestore.
+            if (entry.Damaged || entry.Record == null)
             {
                 item.Disposition = VoiceScanDisposition.Conflict;
                 item.Reason = entry.DamageReason ?? "sidecar-damaged";

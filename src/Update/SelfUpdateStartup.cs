@@ -488,6 +488,8 @@ namespace Bribetro.LostArkManager.Update
             result.CleanupPerformed = true;
             result.CleanupComplete = sweep.Complete;
             result.PendingLeftovers = sweep.Leftovers;
+            // The ticket is kept while leftovers remain, so no new update may replace it.
+            result.BlocksNewUpdate = !sweep.Complete;
             result.Reason = sweep.Complete
                 ? (helperAlive ? "confirmed-but-aged" : "confirmed-helper-gone")
                 : "cleanup-incomplete-ticket-kept:" + string.Join(",", sweep.Remaining.ToArray());

@@ -148,10 +148,12 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 for (int s = 0; s < sidecarFiles.Length; s++)
                 {
                     // The cap is checked before each file is added, so the result never holds more
-                    // than MaximumSidecarCount entries.
+                    // than MaximumSidecarCount entries. The walk then ends and the result is still
+                    // sorted below.
                     if (result.Count >= MaximumSidecarCount)
                     {
-                        return result;
+                        pending.Clear();
+                        break;
                     }
                     string path = sidecarFiles[s];
                     // Directory.GetFiles also matches its pattern against 8.3 short names. The
@@ -599,8 +601,9 @@ namespace Bribetro.LostArkManager.VoiceInstall
         }
 
         /// <summary>
-        /// Returns -1 for JSON null. Only positive integers that fit in a long are accepted. Zero,
-        /// negatives, signs, fractions and exponents all throw.
+        /// Returns -1 for JSON null. Only integers from zero up that fit in a long are accepted, so
+        /// the zero SerializeRecord writes for an empty file reads back. Negatives, signs, fractions
+        /// and exponents all throw.
         /// </summary>
         private static long OptionalLong(Dictionary<string, object> root, string key)
         {
@@ -612,9 +615,9 @@ namespace Bribetro.LostArkManager.VoiceInstall
             JsonNumber number = value as JsonNumber;
             long parsed;
             if (number == null || !number.IsInteger ||
-                !long.TryParse(number.Raw, NumberStyles.None, CultureInfo.InvariantCulture, out parsed) || parsed <= 0L)
+                !long.TryParse(number.Raw, NumberStyles.None, CultureInfo.InvariantCulture, out parsed) || parsed < 0L)
             {
-                throw new InvalidDataException(key + " 必须是正整数或 null");
+                throw new InvalidDataException(key + " 必须是非负整数或 null");
             }
             return parsed;
         }

@@ -139,7 +139,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
         internal string CapturedAtUtc;
         internal string UpdatedAtUtc;
 
-        internal bool HasOriginalIdentity { get { return OriginalBytes > 0L && OriginalSha256 != null; } }
+        internal bool HasOriginalIdentity { get { return OriginalBytes >= 0L && OriginalSha256 != null; } }
         internal bool HasLastWritten { get { return LastWrittenBytes > 0L && LastWrittenSha256 != null; } }
         internal bool HasPendingWrite { get { return PendingWriteBytes > 0L && PendingWriteSha256 != null; } }
 
