@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 using Bribetro.LostArkManager.Update;
 
 namespace Bribetro.LostArkManager

@@ -3,8 +3,7 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using Bribetro.LostArkManager.Catalog;
-using Bribetro.LostArkManager.Phase2c;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 using Xunit;
 
 namespace Bribetro.LostArkManager.Tests
@@ -13,7 +12,7 @@ namespace Bribetro.LostArkManager.Tests
     {
         private static byte[] ShippedCatalog()
         {
-            using (Stream stream = typeof(Phase2dResources).Assembly.GetManifestResourceStream(Phase2dResources.FontCatalogResource))
+            using (Stream stream = typeof(ManagerResources).Assembly.GetManifestResourceStream(ManagerResources.FontCatalogResource))
             using (MemoryStream copy = new MemoryStream())
             {
                 stream.CopyTo(copy);
@@ -24,7 +23,7 @@ namespace Bribetro.LostArkManager.Tests
         [Fact]
         public void LoadAcceptsTheShippedResourcesAndPinsTheCatalog()
         {
-            Phase2dResourceBundle bundle = Phase2dResources.Load();
+            ManagerResourceBundle bundle = ManagerResources.Load();
             CatalogV3Loader.RequirePinnedForProduction(bundle.FontCatalog);
             Assert.NotNull(bundle.FontCatalog.Get("font-zh-tw"));
             Assert.Null(bundle.FontCatalog.Get("font-ja"));

@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 using Xunit;
 
 namespace Bribetro.LostArkManager.Tests

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2c;
 using Xunit;
 
 namespace Bribetro.LostArkManager.Tests

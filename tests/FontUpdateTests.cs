@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using Bribetro.LostArkManager.FontUpdate;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 using Xunit;
 
 namespace Bribetro.LostArkManager.Tests
@@ -60,7 +60,7 @@ namespace Bribetro.LostArkManager.Tests
 
         private static FontUpdateCheckResult Check(byte[] body, IFontUpdateStateStore store)
         {
-            FontUpdateBaseline baseline = FontUpdateBaseline.FromPinnedEmbeddedCatalog(Phase2dResources.Load().FontCatalog);
+            FontUpdateBaseline baseline = FontUpdateBaseline.FromPinnedEmbeddedCatalog(ManagerResources.Load().FontCatalog);
             return new FontUpdateService(baseline, new Transport { Body = body }, TestSigner.FontKey(), store, delegate { return Now; }).CheckAsync(CancellationToken.None).Result;
         }
 
@@ -88,7 +88,7 @@ namespace Bribetro.LostArkManager.Tests
                 FileFontUpdateStateStore store = new FileFontUpdateStateStore(dir.Path_("state"));
                 Assert.True(store.RecordSeen(2026090101, Sha));
                 Assert.True(store.RecordSeen(2026081504, Sha));
-                FontUpdateBaseline baseline = FontUpdateBaseline.FromPinnedEmbeddedCatalog(Phase2dResources.Load().FontCatalog);
+                FontUpdateBaseline baseline = FontUpdateBaseline.FromPinnedEmbeddedCatalog(ManagerResources.Load().FontCatalog);
                 Assert.True(store.RecordInstalled(baseline.SelectEmbedded("font-zh-tw")));
                 FontUpdateClientState state = new FileFontUpdateStateStore(dir.Path_("state")).Load();
                 Assert.False(state.IgnoredCorruptState);

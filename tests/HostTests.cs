@@ -1,6 +1,7 @@
 using System;
 using System.IO;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.ClientRoot;
+using Bribetro.LostArkManager.Startup;
 using Bribetro.LostArkManager.Update;
 using Xunit;
 

@@ -6,8 +6,8 @@ using System.Threading;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.FontUpdate;
 using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2c;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.ClientRoot;
+using Bribetro.LostArkManager.Startup;
 using Bribetro.LostArkManager.UI;
 using Bribetro.LostArkManager.VoiceInstall;
 using Bribetro.LostArkManager.VoiceUpdate;
@@ -53,7 +53,7 @@ namespace Bribetro.LostArkManager.Tests
                 string voice = Serve("chinese a");
                 VoiceTransport voices = new VoiceTransport { Body = TestSigner.Sign("{\"schemaVersion\":2,\"ordinal\":2026090101,\"issuedAtUtc\":\"2026-09-01T00:00:00Z\",\"version\":\"v\",\"files\":[{\"path\":\"npc/a.bnk\",\"bytes\":9,\"sha256\":\""
                     + voice + "\",\"url\":\"https://cdn.fontmirror.example/lostark-manager/voice/v2/" + voice + "/a.bnk\"}],\"retired\":[]}") };
-                FontUpdateService fontService = new FontUpdateService(FontUpdateBaseline.FromPinnedEmbeddedCatalog(Phase2dResources.Load().FontCatalog), Fonts, TestSigner.FontKey(),
+                FontUpdateService fontService = new FontUpdateService(FontUpdateBaseline.FromPinnedEmbeddedCatalog(ManagerResources.Load().FontCatalog), Fonts, TestSigner.FontKey(),
                     new FileFontUpdateStateStore(Dir.Path_("font-state")), null);
                 VoiceManifestV2Service voiceService = new VoiceManifestV2Service(voices, new VoiceManifestRsaPublicKey(TestSigner.KeyId, TestSigner.Modulus, TestSigner.Exponent), new VoiceManifestV2Store(Dir.Path_("voice-manifest")), null);
                 Jobs = new ManagerJobs(fontService, voiceService, new ClientRootDiscovery(Dir.Path_("appdata"), Dir.Path_("nothing"), new NoRegistry(), new NoDrives(), null),

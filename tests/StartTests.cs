@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
 using Bribetro.LostArkManager.Update;
 using Xunit;
 

@@ -209,8 +209,8 @@ namespace Bribetro.LostArkManager.FontUpdate
     internal sealed class FontUpdateDownloadSelection
     {
         private readonly FontUpdateComponentSnapshot snapshot;
-        private readonly Bribetro.LostArkManager.Phase2c.InstallCatalogV3 pinnedCatalog;
-        private FontUpdateDownloadSelection(FontUpdateComponentSnapshot value, long ordinal, string manifestPayloadSha256, Bribetro.LostArkManager.Phase2c.InstallCatalogV3 pinnedCatalogValue)
+        private readonly Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedCatalog;
+        private FontUpdateDownloadSelection(FontUpdateComponentSnapshot value, long ordinal, string manifestPayloadSha256, Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedCatalogValue)
         {
             if (value == null) throw new ArgumentNullException("value");
             if (pinnedCatalogValue == null) throw new ArgumentNullException("pinnedCatalogValue");
@@ -241,7 +241,7 @@ namespace Bribetro.LostArkManager.FontUpdate
         {
             // The pinned-catalog check runs again each time a spec is built, not just when the
             // selection is created. A spec is therefore never produced from an unpinned catalog.
-            Bribetro.LostArkManager.Phase2c.CatalogV3Loader.RequirePinnedForProduction(pinnedCatalog);
+            Bribetro.LostArkManager.Catalog.CatalogV3Loader.RequirePinnedForProduction(pinnedCatalog);
             return new Bribetro.LostArkManager.Download.DownloadSpec {
                 ComponentId = snapshot.Id,
                 Label = snapshot.LanguageLabelZhCn + "字体 " + snapshot.Version,
@@ -254,7 +254,7 @@ namespace Bribetro.LostArkManager.FontUpdate
 
         internal Bribetro.LostArkManager.Install.FontInstallSpec CreateFontInstallSpec(string explicitClientRoot)
         {
-            Bribetro.LostArkManager.Phase2c.CatalogV3Loader.RequirePinnedForProduction(pinnedCatalog);
+            Bribetro.LostArkManager.Catalog.CatalogV3Loader.RequirePinnedForProduction(pinnedCatalog);
             if (string.IsNullOrWhiteSpace(explicitClientRoot)) throw new ArgumentException("客户端根目录不得为空", "explicitClientRoot");
             return new Bribetro.LostArkManager.Install.FontInstallSpec {
                 ClientRoot = explicitClientRoot,
@@ -268,16 +268,16 @@ namespace Bribetro.LostArkManager.FontUpdate
     internal sealed class FontUpdateBaseline
     {
         private readonly Dictionary<string, FontUpdateComponentSnapshot> components;
-        private readonly Bribetro.LostArkManager.Phase2c.InstallCatalogV3 pinnedCatalog;
+        private readonly Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedCatalog;
         private FontUpdateBaseline(Dictionary<string, FontUpdateComponentSnapshot> values,
-            Bribetro.LostArkManager.Phase2c.InstallCatalogV3 pinnedCatalogValue)
+            Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedCatalogValue)
         {
             components = values;
             pinnedCatalog = pinnedCatalogValue;
         }
-        internal static FontUpdateBaseline FromPinnedEmbeddedCatalog(Bribetro.LostArkManager.Phase2c.InstallCatalogV3 catalog)
+        internal static FontUpdateBaseline FromPinnedEmbeddedCatalog(Bribetro.LostArkManager.Catalog.InstallCatalogV3 catalog)
         {
-            Bribetro.LostArkManager.Phase2c.CatalogV3Loader.RequirePinnedForProduction(catalog);
+            Bribetro.LostArkManager.Catalog.CatalogV3Loader.RequirePinnedForProduction(catalog);
             // A catalog that allows remote replacement cannot serve as the fixed reference that
             // remote manifests are compared against.
             if (catalog.RemoteCatalogUpdatesAllowed) throw new InvalidDataException("窄权限更新检查不接受可替换的远端 catalog");
@@ -303,9 +303,9 @@ namespace Bribetro.LostArkManager.FontUpdate
                 "7E6D9E644A258271C585643061EADC745628822945290E35E8DCCB3AEA21E967",
                 this);
         }
-        internal Bribetro.LostArkManager.Phase2c.InstallCatalogV3 PinnedCatalog { get { return pinnedCatalog; } }
+        internal Bribetro.LostArkManager.Catalog.InstallCatalogV3 PinnedCatalog { get { return pinnedCatalog; } }
         private static void AddPinned(Dictionary<string, FontUpdateComponentSnapshot> values,
-            Bribetro.LostArkManager.Phase2c.InstallComponentV3 component, string expectedId, string expectedLocale)
+            Bribetro.LostArkManager.Catalog.InstallComponentV3 component, string expectedId, string expectedLocale)
         {
             // The embedded entry must describe a single raw font.lpk whose content identity equals
             // its download identity. That lets one byte count and one SHA-256 check both the
@@ -443,7 +443,7 @@ namespace Bribetro.LostArkManager.FontUpdate
         }
 
         internal static FontUpdateService CreateProduction(
-            Bribetro.LostArkManager.Phase2c.InstallCatalogV3 pinnedEmbeddedCatalog)
+            Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedEmbeddedCatalog)
         {
             return new FontUpdateService(FontUpdateBaseline.FromPinnedEmbeddedCatalog(pinnedEmbeddedCatalog),
                 new HttpFontUpdateManifestTransport(), FontUpdateTrustAnchorV1.CreatePublicKey(),

@@ -7,8 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Phase2c;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.ClientRoot;
 
 namespace Bribetro.LostArkManager.Install
 {
@@ -458,7 +457,7 @@ namespace Bribetro.LostArkManager.Install
     }
 }
 
-namespace Bribetro.LostArkManager.Phase2c
+namespace Bribetro.LostArkManager.Install
 {
     /// <summary>What the client-process check reads of one running process.</summary>
     internal sealed class ClientProcessSnapshot

@@ -5,7 +5,8 @@ using System.Threading;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.FontUpdate;
 using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.ClientRoot;
+using Bribetro.LostArkManager.Startup;
 using Bribetro.LostArkManager.VoiceInstall;
 using Bribetro.LostArkManager.VoiceUpdate;
 
@@ -38,7 +39,7 @@ namespace Bribetro.LostArkManager.UI
             Transport = transport;
         }
 
-        internal static ManagerJobs CreateProduction(Phase2dResourceBundle bundle)
+        internal static ManagerJobs CreateProduction(ManagerResourceBundle bundle)
         {
             return new ManagerJobs(FontUpdateService.CreateProduction(bundle.FontCatalog), VoiceManifestV2Service.CreateProduction(), ClientRootDiscovery.CreateDefault(),
                 delegate { return new FontInstallTransaction(new ClientFontInstallMutationGuard(new SystemClientProcessProvider())); },

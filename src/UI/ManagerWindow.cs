@@ -6,7 +6,8 @@ using System.Windows.Forms;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.FontUpdate;
 using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.Startup;
+using Bribetro.LostArkManager.Update;
 using Bribetro.LostArkManager.VoiceInstall;
 
 namespace Bribetro.LostArkManager.UI
@@ -29,14 +30,14 @@ namespace Bribetro.LostArkManager.UI
         private readonly ActionButton chooseFolder, simplified, traditional, checkFont, installFont, restoreFont, history;
         private readonly ActionButton checkVoice, useVoice, restoreVoice, recoverVoice, pause, resume, cancel;
         private readonly CheckBox verifyScan = new CheckBox();
-        private Phase2dViewState state = Phase2dViewState.Ready;
-        private Phase2dOperationKind operation = Phase2dOperationKind.None;
+        private ManagerViewState state = ManagerViewState.Ready;
+        private ManagerOperationKind operation = ManagerOperationKind.None;
         private string fontComponent = ManagerJobs.SimplifiedFont;
         private DownloadPlanRunner download;
         private DownloadPlanProjection downloadPlan;
         private string fontText = string.Empty, voiceText = string.Empty;
 
-        internal ManagerWindow(Phase2dResourceBundle bundle) : this(ManagerJobs.CreateProduction(bundle)) { }
+        internal ManagerWindow(ManagerResourceBundle bundle) : this(ManagerJobs.CreateProduction(bundle)) { }
 
         internal ManagerWindow(ManagerJobs managerJobs)
         {
@@ -102,7 +103,7 @@ namespace Bribetro.LostArkManager.UI
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            Run(Phase2dViewState.CheckingFont, Phase2dOperationKind.None, delegate
+            Run(ManagerViewState.CheckingFont, ManagerOperationKind.None, delegate
             {
                 string root = jobs.DiscoverClient();
                 if (root == null) return "未找到游戏目录，请选择 LOST ARK 所在文件夹";
@@ -141,12 +142,12 @@ namespace Bribetro.LostArkManager.UI
             traditional.MidnightSelected = componentId == ManagerJobs.TraditionalFont;
             simplified.Invalidate();
             traditional.Invalidate();
-            if (jobs.FontCheck != null) Run(Phase2dViewState.CheckingFont, Phase2dOperationKind.None, delegate { return "已选择" + (simplified.MidnightSelected ? simplified.Text : traditional.Text); });
+            if (jobs.FontCheck != null) Run(ManagerViewState.CheckingFont, ManagerOperationKind.None, delegate { return "已选择" + (simplified.MidnightSelected ? simplified.Text : traditional.Text); });
         }
 
         private void CheckFont()
         {
-            Run(Phase2dViewState.CheckingFont, Phase2dOperationKind.None, delegate
+            Run(ManagerViewState.CheckingFont, ManagerOperationKind.None, delegate
             {
                 FontUpdateCheckResult check = jobs.CheckFont(CancellationToken.None);
                 return check.State == FontUpdateCheckState.Verified ? "字体更新清单已验证" : "无法获取远端清单，已使用内置清单（" + check.FallbackReason + "）";
@@ -170,21 +171,21 @@ namespace Bribetro.LostArkManager.UI
             catch (Exception exception) { Fail(exception.Message); return; }
             Action install = delegate
             {
-                Run(Phase2dViewState.InstallingFont, Phase2dOperationKind.FontInstall, delegate { return jobs.InstallFont(selection).Message; });
+                Run(ManagerViewState.InstallingFont, ManagerOperationKind.FontInstall, delegate { return jobs.InstallFont(selection).Message; });
             };
             if (spec == null) install();
-            else StartDownload(new List<DownloadSpec> { spec }, Phase2dViewState.DownloadingFont, Phase2dOperationKind.FontInstall, delegate (DownloadPlanResult result) { install(); });
+            else StartDownload(new List<DownloadSpec> { spec }, ManagerViewState.DownloadingFont, ManagerOperationKind.FontInstall, delegate (DownloadPlanResult result) { install(); });
         }
 
         private void RestoreFont(object sender, EventArgs e)
         {
-            Run(Phase2dViewState.RestoringFont, Phase2dOperationKind.FontRestore, delegate { return jobs.RestoreFont().Message; });
+            Run(ManagerViewState.RestoringFont, ManagerOperationKind.FontRestore, delegate { return jobs.RestoreFont().Message; });
         }
 
         private void CheckVoice()
         {
             VoiceScanMode mode = verifyScan.Checked ? VoiceScanMode.Verify : VoiceScanMode.Fast;
-            Run(Phase2dViewState.CheckingVoice, Phase2dOperationKind.None, delegate
+            Run(ManagerViewState.CheckingVoice, ManagerOperationKind.None, delegate
             {
                 jobs.CheckVoice(CancellationToken.None, mode);
                 return "语音检查完成";
@@ -210,29 +211,29 @@ namespace Bribetro.LostArkManager.UI
             List<DownloadSpec> specs = jobs.PlanVoiceDownloads();
             Action<DownloadPlanResult> write = delegate (DownloadPlanResult downloads)
             {
-                Run(Phase2dViewState.InstallingVoice, Phase2dOperationKind.VoiceUse, delegate { return jobs.UseVoice(downloads).Summary(); });
+                Run(ManagerViewState.InstallingVoice, ManagerOperationKind.VoiceUse, delegate { return jobs.UseVoice(downloads).Summary(); });
             };
             if (specs.Count == 0) write(null);
-            else StartDownload(specs, Phase2dViewState.DownloadingVoice, Phase2dOperationKind.VoiceUse, write);
+            else StartDownload(specs, ManagerViewState.DownloadingVoice, ManagerOperationKind.VoiceUse, write);
         }
 
         private void RestoreVoice(object sender, EventArgs e)
         {
             if (!ConfirmVoiceWrites()) return;
-            Run(Phase2dViewState.RestoringVoice, Phase2dOperationKind.VoiceRestore, delegate { return jobs.RestoreVoice().Summary(); });
+            Run(ManagerViewState.RestoringVoice, ManagerOperationKind.VoiceRestore, delegate { return jobs.RestoreVoice().Summary(); });
         }
 
         private void RecoverVoice(object sender, EventArgs e)
         {
             if (!ConfirmVoiceWrites()) return;
-            Run(Phase2dViewState.RecoveringVoice, Phase2dOperationKind.VoiceRecover, delegate { return jobs.RecoverVoice().Summary(); });
+            Run(ManagerViewState.RecoveringVoice, ManagerOperationKind.VoiceRecover, delegate { return jobs.RecoverVoice().Summary(); });
         }
 
         // --- downloads ----------------------------------------------------
 
-        private void StartDownload(List<DownloadSpec> specs, Phase2dViewState downloading, Phase2dOperationKind kind, Action<DownloadPlanResult> completed)
+        private void StartDownload(List<DownloadSpec> specs, ManagerViewState downloading, ManagerOperationKind kind, Action<DownloadPlanResult> completed)
         {
-            Phase2dViewState paused = downloading == Phase2dViewState.DownloadingFont ? Phase2dViewState.PausedFont : Phase2dViewState.PausedVoice;
+            ManagerViewState paused = downloading == ManagerViewState.DownloadingFont ? ManagerViewState.PausedFont : ManagerViewState.PausedVoice;
             DownloadPlanRunner runner = jobs.CreateDownloadRunner();
             downloadPlan = DownloadPlanProjection.Freeze(specs);
             download = runner;
@@ -258,7 +259,7 @@ namespace Bribetro.LostArkManager.UI
                     if (download != runner) return;
                     download = null;
                     if (result.State == DownloadRunState.Completed) completed(result);
-                    else if (result.State == DownloadRunState.Cancelled) SetState(Phase2dViewState.Ready, "下载已取消");
+                    else if (result.State == DownloadRunState.Cancelled) SetState(ManagerViewState.Ready, "下载已取消");
                     else Fail("下载失败：" + result.ErrorMessage);
                 });
             };
@@ -273,14 +274,14 @@ namespace Bribetro.LostArkManager.UI
             try
             {
                 download.Resume();
-                SetState(state == Phase2dViewState.PausedFont ? Phase2dViewState.DownloadingFont : Phase2dViewState.DownloadingVoice, "正在继续下载…");
+                SetState(state == ManagerViewState.PausedFont ? ManagerViewState.DownloadingFont : ManagerViewState.DownloadingVoice, "正在继续下载…");
             }
             catch (InvalidOperationException exception) { Fail(exception.Message); }
         }
 
         // --- plumbing -----------------------------------------------------
 
-        private void Run(Phase2dViewState busy, Phase2dOperationKind kind, Func<string> work)
+        private void Run(ManagerViewState busy, ManagerOperationKind kind, Func<string> work)
         {
             operation = kind;
             SetState(busy, null);
@@ -304,21 +305,21 @@ namespace Bribetro.LostArkManager.UI
                 OnUi(delegate
                 {
                     if (failed) Fail(message);
-                    else SetState(kind == Phase2dOperationKind.None ? Phase2dViewState.Ready : Phase2dViewState.Completed, message);
+                    else SetState(kind == ManagerOperationKind.None ? ManagerViewState.Ready : ManagerViewState.Completed, message);
                 });
             });
         }
 
         private void Fail(string message)
         {
-            SetState(Phase2dViewState.Failed, message);
+            SetState(ManagerViewState.Failed, message);
             SetStatus(message, Theme.Rose);
         }
 
-        private void SetState(Phase2dViewState value, string message)
+        private void SetState(ManagerViewState value, string message)
         {
             state = value;
-            if (message != null) SetStatus(message, value == Phase2dViewState.Failed || value == Phase2dViewState.Attention ? Theme.Rose : Theme.Sage);
+            if (message != null) SetStatus(message, value == ManagerViewState.Failed || value == ManagerViewState.Attention ? Theme.Rose : Theme.Sage);
             UpdateView();
         }
 
@@ -332,9 +333,9 @@ namespace Bribetro.LostArkManager.UI
 
         private void UpdateView()
         {
-            bool idle = state == Phase2dViewState.Ready || state == Phase2dViewState.Completed || state == Phase2dViewState.Attention || state == Phase2dViewState.Failed;
-            bool downloading = state == Phase2dViewState.DownloadingFont || state == Phase2dViewState.DownloadingVoice;
-            bool paused = state == Phase2dViewState.PausedFont || state == Phase2dViewState.PausedVoice;
+            bool idle = state == ManagerViewState.Ready || state == ManagerViewState.Completed || state == ManagerViewState.Attention || state == ManagerViewState.Failed;
+            bool downloading = state == ManagerViewState.DownloadingFont || state == ManagerViewState.DownloadingVoice;
+            bool paused = state == ManagerViewState.PausedFont || state == ManagerViewState.PausedVoice;
             bool folder = jobs.ClientRoot != null;
             folderLabel.Text = folder ? jobs.ClientRoot : "未找到游戏目录";
             fontLabel.Text = fontText;
@@ -348,8 +349,8 @@ namespace Bribetro.LostArkManager.UI
             useVoice.Enabled = idle && folder && jobs.VoiceScan != null && jobs.VoiceScan.ManifestAvailable && !jobs.VoiceScan.IsUpToDate;
             restoreVoice.Enabled = idle && folder && jobs.VoiceCheck != null;
             pause.Enabled = downloading;
-            resume.Enabled = paused || (state == Phase2dViewState.Failed && download != null);
-            cancel.Enabled = downloading || paused || (state == Phase2dViewState.Failed && download != null);
+            resume.Enabled = paused || (state == ManagerViewState.Failed && download != null);
+            cancel.Enabled = downloading || paused || (state == ManagerViewState.Failed && download != null);
             rail.Indeterminate = !idle && !downloading && !paused;
             if (idle && download == null) { rail.Progress = 0; progressLabel.Text = string.Empty; }
         }

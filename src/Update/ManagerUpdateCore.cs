@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Threading;
 
 using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Phase2d;
 
 namespace Bribetro.LostArkManager.Update
 {

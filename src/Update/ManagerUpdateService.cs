@@ -186,16 +186,13 @@ namespace Bribetro.LostArkManager.Update
         /// <summary>Nothing is left: the ticket is gone and no leftover remains.</summary>
         internal bool Complete { get { return TicketDeleted && Leftovers == 0; } }
     }
-}
 
-namespace Bribetro.LostArkManager.Phase2d
-{
     internal static class ManagerUpdatePresentation
     {
         /// <summary>The running version, as the self-update host reads it.</summary>
         internal static string CurrentVersion()
         {
-            return new Update.SelfUpdateSystemHost().SelfVersion;
+            return new SelfUpdateSystemHost().SelfVersion;
         }
     }
 }

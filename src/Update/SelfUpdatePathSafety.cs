@@ -33,7 +33,7 @@ namespace Bribetro.LostArkManager.Update
             // The root of the raw value must be exactly three characters: a letter, a colon and a
             // separator. Anything else, such as C:foo or \foo, fails here before GetFullPath could
             // complete it from the current drive or directory.
-            if (!Phase2d.ClientRootPathSafety.IsUnixRoot(root) && (string.IsNullOrEmpty(root) || root.Length != 3 || !char.IsLetter(root[0]) || root[1] != ':' || (root[2] != Path.DirectorySeparatorChar && root[2] != Path.AltDirectorySeparatorChar))) throw new InvalidDataException(label + " 只接受本地盘符绝对路径");
+            if (!ClientRoot.ClientRootPathSafety.IsUnixRoot(root) && (string.IsNullOrEmpty(root) || root.Length != 3 || !char.IsLetter(root[0]) || root[1] != ':' || (root[2] != Path.DirectorySeparatorChar && root[2] != Path.AltDirectorySeparatorChar))) throw new InvalidDataException(label + " 只接受本地盘符绝对路径");
             // A bare drive root such as C:\ is refused as too broad to act as an update target.
             if (full.Length < 4 || string.Equals(full, root, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(label + " 范围过大");
             return full;

@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2c;
 
 namespace Bribetro.LostArkManager.VoiceInstall
 {

@@ -5,7 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Bribetro.LostArkManager.Catalog;
-using Bribetro.LostArkManager.Phase2d;
+using Bribetro.LostArkManager.ClientRoot;
 
 namespace Bribetro.LostArkManager.VoiceInstall
 {

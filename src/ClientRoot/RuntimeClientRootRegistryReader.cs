@@ -3,7 +3,7 @@ using System.IO;
 using System.Security;
 using Microsoft.Win32;
 
-namespace Bribetro.LostArkManager.Phase2d {
+namespace Bribetro.LostArkManager.ClientRoot {
     internal sealed class RuntimeClientRootRegistryReader : IClientRootRegistryReader {
         private const string UninstallSubKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
         private const string InstalledName = "LOST ARK";

@@ -2,15 +2,15 @@ using System.Drawing;
 using System.Windows.Forms;
 using Bribetro.LostArkManager.UI;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     /// <summary>
     /// Fixed-size window shown when startup fails; it depends only on colors, fonts and the window
     /// icon, so it has no dependence on the catalogue checks that may have failed.
     /// </summary>
-    internal sealed class Phase2dErrorForm : Form
+    internal sealed class StartupErrorForm : Form
     {
-        internal Phase2dErrorForm(string message)
+        internal StartupErrorForm(string message)
         {
             Text = "BRIBETRO LOST ARK 管理器 — 启动错误";
             StartPosition = FormStartPosition.CenterScreen;

@@ -1,38 +1,9 @@
-using System.Collections.Generic;
-using System.Windows.Forms;
-using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.Phase2d;
-
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
-    /// <summary>
-    /// Ordered sources for guessing the game client folder, from the remembered path through to a
-    /// scan of fixed drives.
-    /// </summary>
-    internal enum ClientRootCandidateSource
-    {
-        Remembered,
-        DefaultPath,
-        VkPlayRegistry,
-        VkPlayConfiguration,
-        CommonFixedDrivePath
-    }
-
-    internal interface IClientRootRegistryReader
-    {
-        ClientRootRegistrySnapshot Read();
-    }
-
-    internal interface IClientRootFixedDriveProvider
-    {
-        IEnumerable<string> EnumerateFixedDriveRoots();
-    }
-
     /// <summary>
     /// The operation currently running; None means idle.
     /// </summary>
-    internal enum Phase2dOperationKind
+    internal enum ManagerOperationKind
     {
         None,
         FontInstall,
@@ -46,7 +17,7 @@ namespace Bribetro.LostArkManager.Phase2d
     /// <summary>
     /// Paused states exist only for font and voice downloads, not for the manager download.
     /// </summary>
-    internal enum Phase2dViewState
+    internal enum ManagerViewState
     {
         Ready,
         CheckingFont,

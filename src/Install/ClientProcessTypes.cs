@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using Bribetro.LostArkManager.UI;
 using Bribetro.LostArkManager.Update;
 
-namespace Bribetro.LostArkManager.Phase2c
+namespace Bribetro.LostArkManager.Install
 {
     /// <summary>
     /// Indeterminate covers cases where write access to the client folder could be neither

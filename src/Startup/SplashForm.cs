@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
-namespace Bribetro.LostArkManager.Phase2d {
+namespace Bribetro.LostArkManager.Startup {
     /// <summary>
     /// Borderless layered splash window. Its client area is never painted through WM_PAINT. Every
     /// visible change goes through Present, which pushes a finished per-pixel-alpha frame to the

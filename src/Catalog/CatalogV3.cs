@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using Bribetro.LostArkManager.Catalog;
 
-namespace Bribetro.LostArkManager.Phase2c
+namespace Bribetro.LostArkManager.Catalog
 {
     internal sealed class InstallCatalogV3
     {

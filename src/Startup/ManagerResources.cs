@@ -5,19 +5,19 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
-using Bribetro.LostArkManager.Phase2c;
+using Bribetro.LostArkManager.Catalog;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     /// <summary>
     /// Validated assets returned by Load; currently only the font catalogue.
     /// </summary>
-    internal sealed class Phase2dResourceBundle
+    internal sealed class ManagerResourceBundle
     {
         internal InstallCatalogV3 FontCatalog;
     }
 
-    internal static class Phase2dResources
+    internal static class ManagerResources
     {
         internal const string FontCatalogResource = "Bribetro.Manager.CatalogV3";
         internal const string FontSchemaResource = "Bribetro.Manager.CatalogSchemaV3";
@@ -49,7 +49,7 @@ namespace Bribetro.LostArkManager.Phase2d
         /// Order matters: the resource whitelist is checked first, so later reads only ever see the
         /// listed names. Any failure throws InvalidDataException for the startup error window.
         /// </summary>
-        internal static Phase2dResourceBundle Load()
+        internal static ManagerResourceBundle Load()
         {
             ValidateResourceNames();
             MidnightAssets.Validate();
@@ -79,7 +79,7 @@ namespace Bribetro.LostArkManager.Phase2d
             byte[] fontBytes = ReadBytes(FontCatalogResource, 256 * 1024);
 
             // Validate the pinned font catalogue.
-            return new Phase2dResourceBundle { FontCatalog = CatalogV3Loader.ValidatePinnedEmbedded(fontBytes) };
+            return new ManagerResourceBundle { FontCatalog = CatalogV3Loader.ValidatePinnedEmbedded(fontBytes) };
         }
 
         internal static void ValidateResourceNames()

@@ -1,6 +1,5 @@
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using Bribetro.LostArkManager.Phase2d;
 
 namespace Bribetro.LostArkManager.UI
 {

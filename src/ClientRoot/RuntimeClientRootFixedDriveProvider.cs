@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-namespace Bribetro.LostArkManager.Phase2d {
+namespace Bribetro.LostArkManager.ClientRoot {
     internal sealed class RuntimeClientRootFixedDriveProvider : IClientRootFixedDriveProvider {
         /// <summary>
         /// Only fixed, ready drives are returned; a drive that throws while being queried is

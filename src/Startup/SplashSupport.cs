@@ -7,8 +7,9 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Bribetro.LostArkManager.UI;
+using Bribetro.LostArkManager.Update;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     /// <summary>
     /// Fonts by installed family name; the embedded font resources are not loaded (design: the
@@ -190,10 +191,10 @@ namespace Bribetro.LostArkManager.Phase2d
         {
             EmbeddedAssets.Decode("Bribetro.Manager.MidnightPortrait", 8 * 1024 * 1024).Dispose();
             EmbeddedAssets.Decode("Bribetro.Manager.ArchiveStar", 1024 * 1024).Dispose();
-            Phase2dResources.ReadBytes("Bribetro.Manager.EditorialFont", 16 * 1024 * 1024);
-            Phase2dResources.ReadBytes("Bribetro.Manager.RoundCjk", 32 * 1024 * 1024);
-            Phase2dResources.ReadBytes("Bribetro.Manager.EditorialLicense", 256 * 1024);
-            Phase2dResources.ReadBytes("Bribetro.Manager.FontLicense", 256 * 1024);
+            ManagerResources.ReadBytes("Bribetro.Manager.EditorialFont", 16 * 1024 * 1024);
+            ManagerResources.ReadBytes("Bribetro.Manager.RoundCjk", 32 * 1024 * 1024);
+            ManagerResources.ReadBytes("Bribetro.Manager.EditorialLicense", 256 * 1024);
+            ManagerResources.ReadBytes("Bribetro.Manager.FontLicense", 256 * 1024);
         }
     }
 }
@@ -218,7 +219,7 @@ namespace Bribetro.LostArkManager
                 {
                     if (windowIcon == null)
                     {
-                        using (MemoryStream stream = new MemoryStream(Phase2d.Phase2dResources.ReadBytes("Bribetro.Manager.Icon", 1024 * 1024)))
+                        using (MemoryStream stream = new MemoryStream(Startup.ManagerResources.ReadBytes("Bribetro.Manager.Icon", 1024 * 1024)))
                         {
                             try { windowIcon = new Icon(stream); }
                             catch (ArgumentException exception) { throw new InvalidDataException("内置图标无法解码", exception); }
@@ -232,7 +233,7 @@ namespace Bribetro.LostArkManager
         /// <summary>Decodes an embedded image into a bitmap that no longer needs the stream.</summary>
         internal static Bitmap Decode(string name, int maximumBytes)
         {
-            using (MemoryStream stream = new MemoryStream(Phase2d.Phase2dResources.ReadBytes(name, maximumBytes)))
+            using (MemoryStream stream = new MemoryStream(Startup.ManagerResources.ReadBytes(name, maximumBytes)))
             {
                 try
                 {

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace Bribetro.LostArkManager.Phase2d {
+namespace Bribetro.LostArkManager.ClientRoot {
     internal static class ClientRootPathSafety {
         /// <summary>
         /// Reads a whole file of at most maximumBytes; a short read or growth during the read

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 
-namespace Bribetro.LostArkManager.Phase2d {
+namespace Bribetro.LostArkManager.ClientRoot {
     internal sealed class ClientRootSettingsStore {
         private const string Magic = "BRIBETRO-CLIENT-ROOT-V1";
         private const int MaximumSettingsBytes = 4096;

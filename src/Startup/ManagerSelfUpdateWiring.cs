@@ -4,10 +4,10 @@ using System.Windows.Forms;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.Update;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     // ---------------------------------------------------------------------
-    // Phase 2d — manager self-update in-product wiring (policy layer).
+    // Manager self-update in-product wiring (policy layer).
     //
     // Selects the release a check result offers, builds the download spec for
     // it, checks that the downloaded file matches the verified release, and

@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace Bribetro.LostArkManager.Phase2c
+namespace Bribetro.LostArkManager.Catalog
 {
     internal static class CatalogV3Loader
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-namespace Bribetro.LostArkManager.Phase2d {
+namespace Bribetro.LostArkManager.ClientRoot {
     /// <summary>
     /// Collects candidate client folders from several sources in a fixed order; earlier sources win
     /// because later duplicates of the same normalized path are dropped.

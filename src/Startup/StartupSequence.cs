@@ -5,14 +5,14 @@ using System.Windows.Forms;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.Update;
 
-namespace Bribetro.LostArkManager.Phase2d
+namespace Bribetro.LostArkManager.Startup
 {
     /// <summary>What the start ends in: exit for the helper, the startup error window, or the main window.</summary>
     internal sealed class StartupOutcome
     {
         internal bool ExitRequested;
         internal string ErrorMessage;
-        internal Phase2dResourceBundle Bundle;
+        internal ManagerResourceBundle Bundle;
     }
 
     /// <summary>
@@ -26,7 +26,7 @@ namespace Bribetro.LostArkManager.Phase2d
         internal Func<string, bool> Confirm;
         internal Func<ManagerReleaseV1, DownloadPlanResult> Download;
         internal Func<ManagerReleaseV1, DownloadPlanResult, string> Apply;
-        internal Func<Phase2dResourceBundle> LoadResources = Phase2dResources.Load;
+        internal Func<ManagerResourceBundle> LoadResources = ManagerResources.Load;
         internal Action<StartupStage, string> Report = delegate { };
         internal Action<EventHandler> BeginDownload = delegate { };
         internal Action<long, long> DownloadProgress = delegate { };
@@ -169,7 +169,7 @@ namespace Bribetro.LostArkManager.Phase2d
             if (outcome.Bundle == null)
             {
                 splash.Close();
-                Phase2dErrorForm error = new Phase2dErrorForm(outcome.ErrorMessage);
+                StartupErrorForm error = new StartupErrorForm(outcome.ErrorMessage);
                 MainForm = error;
                 error.Show();
                 return;
