@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using Bribetro.LostArkManager.Catalog;
 
 namespace Bribetro.LostArkManager.Catalog
 {

@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Threading;
-
 namespace Bribetro.LostArkManager.Download
 {
     /// <summary>

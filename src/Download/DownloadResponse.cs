@@ -2,10 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-
 namespace Bribetro.LostArkManager.Download {
 /// One parsed HTTP response.
 internal sealed class DownloadResponse : IDisposable {

@@ -2,11 +2,7 @@ using System;
 using System.IO;
 
 using System.Collections.Generic;
-using System.Globalization;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace Bribetro.LostArkManager.Download {
 /// <summary>

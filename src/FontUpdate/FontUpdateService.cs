@@ -1,8 +1,4 @@
-using System.Security.Cryptography;
 using System.Threading;
-
-using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Install;
 
 namespace Bribetro.LostArkManager.FontUpdate
 {

@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.IO.MemoryMappedFiles;
-using System.Windows.Forms;
-using Bribetro.LostArkManager.UI;
-using Bribetro.LostArkManager.Update;
 
 namespace Bribetro.LostArkManager.Install
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows.Forms;
 using Bribetro.LostArkManager.Catalog;
 
 namespace Bribetro.LostArkManager.Startup

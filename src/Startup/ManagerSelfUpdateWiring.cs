@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Windows.Forms;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.Update;
 

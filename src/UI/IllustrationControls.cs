@@ -2,15 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.Drawing.Text;
-using System.Media;
-using System.Runtime.InteropServices;
-using MarshalAsAttribute = System.Runtime.InteropServices.MarshalAsAttribute;
-using System.Runtime.CompilerServices;
-using System.Resources;
 using System.Windows.Forms;
-using Microsoft.Win32;
-using Bribetro.LostArkManager.UI;
 
 namespace Bribetro.LostArkManager.UI {
     internal sealed class ReadyIllustrationControl : Control {

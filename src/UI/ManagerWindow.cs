@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.FontUpdate;
-using Bribetro.LostArkManager.Install;
 using Bribetro.LostArkManager.Startup;
 using Bribetro.LostArkManager.Update;
 using Bribetro.LostArkManager.VoiceInstall;

@@ -1,7 +1,4 @@
 using System;
-using Bribetro.LostArkManager.Download;
-using Bribetro.LostArkManager.Install;
-using Bribetro.LostArkManager.UI;
 
 namespace Bribetro.LostArkManager.Update
 {

@@ -1,7 +1,4 @@
-using System.Security.Cryptography;
 using System.Threading;
-
-using Bribetro.LostArkManager.Download;
 
 namespace Bribetro.LostArkManager.Update
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Bribetro.LostArkManager.Install;
-using System.Security.Cryptography;
 
 namespace Bribetro.LostArkManager.Update
 {

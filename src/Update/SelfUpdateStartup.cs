@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using Bribetro.LostArkManager.Install;
 using System.Globalization;
-using System.Security.Cryptography;
 
 namespace Bribetro.LostArkManager.Update
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
 using System.Threading;
 
 namespace Bribetro.LostArkManager.Update

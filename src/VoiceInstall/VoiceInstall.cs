@@ -1,6 +1,3 @@
-using System.Security.Principal;
-using Microsoft.Win32.SafeHandles;
-
 namespace Bribetro.LostArkManager.VoiceInstall
 {
     internal enum VoiceClientCheckStatus

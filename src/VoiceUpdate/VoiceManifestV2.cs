@@ -1,8 +1,3 @@
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-
-using Bribetro.LostArkManager.VoiceInstall;
-
 namespace Bribetro.LostArkManager.VoiceUpdate
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Threading;
 
 using Bribetro.LostArkManager.VoiceInstall;

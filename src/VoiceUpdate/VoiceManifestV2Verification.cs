@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Text;
-using System.Threading;
 using Bribetro.LostArkManager.Catalog;
 using Bribetro.LostArkManager.Download;
 using Bribetro.LostArkManager.FontUpdate;
