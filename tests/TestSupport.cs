@@ -33,7 +33,7 @@ namespace Bribetro.LostArkManager.Tests
         }
     }
 
-    /// <summary>A test-made RSA-3072 key that signs manifests in the design's envelope.</summary>
+    /// <summary>A test-made RSA-3072 key that signs manifests in the signed-manifest envelope.</summary>
     internal static class TestSigner
     {
         internal const string KeyId = "test-key";

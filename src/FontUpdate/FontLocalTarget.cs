@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security;
 using System.Security.Cryptography;
+using Bribetro.LostArkManager.Download;
 
 namespace Bribetro.LostArkManager.FontUpdate
 {
@@ -92,7 +93,7 @@ namespace Bribetro.LostArkManager.FontUpdate
             try {
                 var objectDirectory = Path.Combine(Path.Combine(cacheRoot, "objects"), sha256);
                 var payload = Path.Combine(objectDirectory, "font.lpk");
-                var marker = Path.Combine(objectDirectory, "complete.v1");
+                var marker = Path.Combine(objectDirectory, CachePathPolicy.CompletionFileName);
                 if (!File.Exists(payload) || !File.Exists(marker)) {
                     return false;
                 }

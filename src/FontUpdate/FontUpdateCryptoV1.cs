@@ -4,6 +4,9 @@ using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using Bribetro.LostArkManager.Catalog;
+using Bribetro.LostArkManager.Download;
+using Bribetro.LostArkManager.Install;
 
 namespace Bribetro.LostArkManager.FontUpdate
 {
@@ -209,8 +212,8 @@ namespace Bribetro.LostArkManager.FontUpdate
     internal sealed class FontUpdateDownloadSelection
     {
         private readonly FontUpdateComponentSnapshot snapshot;
-        private readonly Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedCatalog;
-        private FontUpdateDownloadSelection(FontUpdateComponentSnapshot value, long ordinal, string manifestPayloadSha256, Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedCatalogValue)
+        private readonly InstallCatalogV3 pinnedCatalog;
+        private FontUpdateDownloadSelection(FontUpdateComponentSnapshot value, long ordinal, string manifestPayloadSha256, InstallCatalogV3 pinnedCatalogValue)
         {
             if (value == null) throw new ArgumentNullException("value");
             if (pinnedCatalogValue == null) throw new ArgumentNullException("pinnedCatalogValue");
@@ -237,12 +240,12 @@ namespace Bribetro.LostArkManager.FontUpdate
             return new FontUpdateDownloadSelection(value, ordinal, manifestPayloadSha256, baseline.PinnedCatalog);
         }
 
-        internal Bribetro.LostArkManager.Download.DownloadSpec CreateDownloadSpec()
+        internal DownloadSpec CreateDownloadSpec()
         {
             // The pinned-catalog check runs again each time a spec is built, not just when the
             // selection is created. A spec is therefore never produced from an unpinned catalog.
-            Bribetro.LostArkManager.Catalog.CatalogV3Loader.RequirePinnedForProduction(pinnedCatalog);
-            return new Bribetro.LostArkManager.Download.DownloadSpec {
+            CatalogV3Loader.RequirePinnedForProduction(pinnedCatalog);
+            return new DownloadSpec {
                 ComponentId = snapshot.Id,
                 Label = snapshot.LanguageLabelZhCn + "字体 " + snapshot.Version,
                 Url = snapshot.Url,
@@ -252,13 +255,13 @@ namespace Bribetro.LostArkManager.FontUpdate
             };
         }
 
-        internal Bribetro.LostArkManager.Install.FontInstallSpec CreateFontInstallSpec(string explicitClientRoot)
+        internal FontInstallSpec CreateFontInstallSpec(string explicitClientRoot)
         {
-            Bribetro.LostArkManager.Catalog.CatalogV3Loader.RequirePinnedForProduction(pinnedCatalog);
+            CatalogV3Loader.RequirePinnedForProduction(pinnedCatalog);
             if (string.IsNullOrWhiteSpace(explicitClientRoot)) throw new ArgumentException("客户端根目录不得为空", "explicitClientRoot");
-            return new Bribetro.LostArkManager.Install.FontInstallSpec {
+            return new FontInstallSpec {
                 ClientRoot = explicitClientRoot,
-                CacheRoot = Bribetro.LostArkManager.Download.CachePathPolicy.GetDefaultRoot(),
+                CacheRoot = CachePathPolicy.GetDefaultRoot(),
                 CacheFileName = "font.lpk",
                 ExpectedBytes = snapshot.Bytes,
                 ExpectedSha256 = snapshot.Sha256
@@ -268,16 +271,16 @@ namespace Bribetro.LostArkManager.FontUpdate
     internal sealed class FontUpdateBaseline
     {
         private readonly Dictionary<string, FontUpdateComponentSnapshot> components;
-        private readonly Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedCatalog;
+        private readonly InstallCatalogV3 pinnedCatalog;
         private FontUpdateBaseline(Dictionary<string, FontUpdateComponentSnapshot> values,
-            Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedCatalogValue)
+            InstallCatalogV3 pinnedCatalogValue)
         {
             components = values;
             pinnedCatalog = pinnedCatalogValue;
         }
-        internal static FontUpdateBaseline FromPinnedEmbeddedCatalog(Bribetro.LostArkManager.Catalog.InstallCatalogV3 catalog)
+        internal static FontUpdateBaseline FromPinnedEmbeddedCatalog(InstallCatalogV3 catalog)
         {
-            Bribetro.LostArkManager.Catalog.CatalogV3Loader.RequirePinnedForProduction(catalog);
+            CatalogV3Loader.RequirePinnedForProduction(catalog);
             // A catalog that allows remote replacement cannot serve as the fixed reference that
             // remote manifests are compared against.
             if (catalog.RemoteCatalogUpdatesAllowed) throw new InvalidDataException("窄权限更新检查不接受可替换的远端 catalog");
@@ -300,12 +303,12 @@ namespace Bribetro.LostArkManager.FontUpdate
             return FontUpdateDownloadSelection.Mint(
                 Get(componentId),
                 2026081504L,
-                "7E6D9E644A258271C585643061EADC745628822945290E35E8DCCB3AEA21E967",
+                CatalogV3Loader.ExpectedEmbeddedCatalogSha256,
                 this);
         }
-        internal Bribetro.LostArkManager.Catalog.InstallCatalogV3 PinnedCatalog { get { return pinnedCatalog; } }
+        internal InstallCatalogV3 PinnedCatalog { get { return pinnedCatalog; } }
         private static void AddPinned(Dictionary<string, FontUpdateComponentSnapshot> values,
-            Bribetro.LostArkManager.Catalog.InstallComponentV3 component, string expectedId, string expectedLocale)
+            InstallComponentV3 component, string expectedId, string expectedLocale)
         {
             // The embedded entry must describe a single raw font.lpk whose content identity equals
             // its download identity. That lets one byte count and one SHA-256 check both the
@@ -443,7 +446,7 @@ namespace Bribetro.LostArkManager.FontUpdate
         }
 
         internal static FontUpdateService CreateProduction(
-            Bribetro.LostArkManager.Catalog.InstallCatalogV3 pinnedEmbeddedCatalog)
+            InstallCatalogV3 pinnedEmbeddedCatalog)
         {
             return new FontUpdateService(FontUpdateBaseline.FromPinnedEmbeddedCatalog(pinnedEmbeddedCatalog),
                 new HttpFontUpdateManifestTransport(), FontUpdateTrustAnchorV1.CreatePublicKey(),
@@ -494,7 +497,7 @@ namespace Bribetro.LostArkManager.FontUpdate
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 FontUpdateClientState state = stateStore == null
-                    ? new FontUpdateClientState(2026081504L, "7E6D9E644A258271C585643061EADC745628822945290E35E8DCCB3AEA21E967", false, null)
+                    ? new FontUpdateClientState(2026081504L, CatalogV3Loader.ExpectedEmbeddedCatalogSha256, false, null)
                     : stateStore.Load();
                 // An unreadable stored state would lose the highest-seen ordinal, so the check
                 // falls back rather than accept a manifest that may be a rollback.

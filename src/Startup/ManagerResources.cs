@@ -30,8 +30,8 @@ namespace Bribetro.LostArkManager.Startup
         // Exact whitelist of production embedded resources (anything else is hostile).
         private static readonly string[] ProductionResources = new string[]
         {
-            "Bribetro.Manager.CatalogV3",
-            "Bribetro.Manager.CatalogSchemaV3",
+            FontCatalogResource,
+            FontSchemaResource,
             "Bribetro.Manager.SplashCharacter",
             "Bribetro.Manager.MidnightPortrait",
             "Bribetro.Manager.ArchiveStar",

@@ -104,7 +104,7 @@ namespace Bribetro.LostArkManager.Startup
             // the file against the same identity that InspectDownload re-checks.
             return new DownloadSpec
             {
-                ComponentId = "manager-exe-v1",
+                ComponentId = HttpDownloadTransport.ManagerComponentId,
                 Label = "BRIBETRO LOST ARK 管理器 " + release.Version,
                 Url = release.Url,
                 FileName = release.FileName,

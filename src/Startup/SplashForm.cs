@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Bribetro.LostArkManager.Download;
 
 namespace Bribetro.LostArkManager.Startup {
     /// <summary>
@@ -283,7 +284,7 @@ if(statusRevealed){
                         string percent=((int)Math.Floor(Math.Max(0,progress)*100)).ToString(System.Globalization.CultureInfo.InvariantCulture)+"%";
                         SplashDrawing.Text(g,percent,DownloadRight-SplashDrawing.Width(g,percent,13f,true),514f+DY,13f,SplashDrawing.Progress,false,true);
                     }
-                    string text=preparing?"下载完成 · 准备交接更新程序":Bribetro.LostArkManager.Download.DownloadCacheEngine.FormatBytes(downloadedBytes)+" / "+(totalBytes>0?Bribetro.LostArkManager.Download.DownloadCacheEngine.FormatBytes(totalBytes):"—");
+                    string text=preparing?"下载完成 · 准备交接更新程序":DownloadCacheEngine.FormatBytes(downloadedBytes)+" / "+(totalBytes>0?DownloadCacheEngine.FormatBytes(totalBytes):"—");
                     SplashDrawing.Text(g,text,DownloadTextX,561f+DY,12f,SplashDrawing.Secondary,false,!preparing);
                     float track=DownloadWidth-34f;
                     SplashDrawing.Box(g,new RectangleF(DownloadTextX,542f+DY,track,3f),SplashDrawing.Rail);

@@ -11,8 +11,9 @@ using Bribetro.LostArkManager.Update;
 namespace Bribetro.LostArkManager.Startup
 {
     /// <summary>
-    /// Fonts by installed family name; the embedded font resources are not loaded (design: the
-    /// system substitutes a CJK family where this one is missing).
+    /// Fonts by installed family name; the embedded font resources are not loaded (libgdiplus draws
+    /// nothing with a private font collection; the system substitutes a CJK family where this one
+    /// is missing).
     /// </summary>
     internal static class Typography
     {

@@ -40,7 +40,7 @@ namespace Bribetro.LostArkManager.Startup
             text.ReadOnly = true;
             text.BorderStyle = BorderStyle.None;
             text.ScrollBars = ScrollBars.Vertical;
-            text.Font = new Font("Microsoft YaHei UI", 12F, FontStyle.Regular, GraphicsUnit.Pixel);
+            text.Font = new Font(Typography.ChromeFamily, 12F, FontStyle.Regular, GraphicsUnit.Pixel);
             text.ForeColor = MidnightColors.Soft;
             text.BackColor = MidnightColors.Base;
             text.Bounds = new Rectangle(30, 76, 620, 102);

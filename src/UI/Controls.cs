@@ -202,7 +202,7 @@ namespace Bribetro.LostArkManager.UI
                 Color focusColor = fill.GetBrightness() > 0.52F ? Theme.Stage : Theme.Sailor;
                 using (Pen pen = new Pen(Color.FromArgb(235, focusColor)))
                 {
-                    pen.DashStyle = System.Drawing.Drawing2D.DashStyle.Dot;
+                    pen.DashStyle = DashStyle.Dot;
                     e.Graphics.DrawRectangle(pen, focus);
                 }
             }

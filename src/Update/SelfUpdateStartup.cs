@@ -398,17 +398,17 @@ namespace Bribetro.LostArkManager.Update
         /// </summary>
         private static bool IsPrefixOf(string candidate, string source, long length)
         {
-            using (FileStream a = new FileStream(candidate, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan))
-            using (FileStream b = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan))
+            using (FileStream candidateStream = new FileStream(candidate, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan))
+            using (FileStream sourceStream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan))
             {
-                byte[] ba = new byte[65536];
-                byte[] bb = new byte[65536];
+                byte[] candidateBuffer = new byte[65536];
+                byte[] sourceBuffer = new byte[65536];
                 long remaining = length;
                 while (remaining > 0)
                 {
-                    int want = (int)Math.Min((long)ba.Length, remaining);
-                    if (!ReadExactly(a, ba, want) || !ReadExactly(b, bb, want)) return false;
-                    for (int i = 0; i < want; i++) if (ba[i] != bb[i]) return false;
+                    int want = (int)Math.Min(candidateBuffer.Length, remaining);
+                    if (!ReadExactly(candidateStream, candidateBuffer, want) || !ReadExactly(sourceStream, sourceBuffer, want)) return false;
+                    for (int i = 0; i < want; i++) if (candidateBuffer[i] != sourceBuffer[i]) return false;
                     remaining -= want;
                 }
                 return true;

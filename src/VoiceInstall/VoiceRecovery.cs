@@ -36,7 +36,6 @@ namespace Bribetro.LostArkManager.VoiceInstall
         /// directories count toward it too, not just valid records.
         /// </summary>
         private const int MaximumSidecarCount = 8192;
-        private const int BufferSize = 1 << 20;
 
         internal readonly VoiceRecoveryPaths Paths;
         private readonly bool allowWrites;
@@ -453,7 +452,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 entry.Damaged = true;
                 entry.DamageReason = "sidecar-access-denied";
             }
-            catch (System.Text.DecoderFallbackException)
+            catch (DecoderFallbackException)
             {
                 entry.Damaged = true;
                 entry.DamageReason = "sidecar-not-utf8";
@@ -783,7 +782,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                 status = "corrupt";
                 return null;
             }
-            catch (System.Text.DecoderFallbackException)
+            catch (DecoderFallbackException)
             {
                 status = "corrupt";
                 return null;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using Bribetro.LostArkManager.Catalog;
 
 namespace Bribetro.LostArkManager.VoiceInstall
 {
@@ -72,7 +73,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                     reason = "corrupt";
                     return null;
                 }
-                Dictionary<string, object> model = Bribetro.LostArkManager.Catalog.StrictJsonParser.ParseUtf8(bytes, MaximumBytes)
+                Dictionary<string, object> model = StrictJsonParser.ParseUtf8(bytes, MaximumBytes)
                                                    as Dictionary<string, object>;
                 if (model == null || !model.ContainsKey("schemaVersion") || !model.ContainsKey("manifestVersion")
                     || !model.ContainsKey("clientRoot") || !model.ContainsKey("entries"))
@@ -80,7 +81,7 @@ namespace Bribetro.LostArkManager.VoiceInstall
                     reason = "corrupt";
                     return null;
                 }
-                Bribetro.LostArkManager.Catalog.JsonNumber schemaNumber = model["schemaVersion"] as Bribetro.LostArkManager.Catalog.JsonNumber;
+                JsonNumber schemaNumber = model["schemaVersion"] as JsonNumber;
                 // Compares the raw number text rather than a parsed value, so only the exact token
                 // "1" passes; "1.0" or "01" count as a schema mismatch.
                 if (schemaNumber == null || !String.Equals(schemaNumber.Raw, SchemaVersion.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal))
@@ -131,8 +132,8 @@ namespace Bribetro.LostArkManager.VoiceInstall
                     if (relativePath == null) { reason = "corrupt"; return null; }
                     try { entry.RelativePath = VoiceRelativePathRules.Validate(relativePath, "$cache"); }
                     catch (InvalidDataException) { reason = "corrupt"; return null; }
-                    Bribetro.LostArkManager.Catalog.JsonNumber bytesNumber = node.ContainsKey("bytes") ? (node["bytes"] as Bribetro.LostArkManager.Catalog.JsonNumber) : null;
-                    Bribetro.LostArkManager.Catalog.JsonNumber mtimeNumber = node.ContainsKey("mtimeUtcTicks") ? (node["mtimeUtcTicks"] as Bribetro.LostArkManager.Catalog.JsonNumber) : null;
+                    JsonNumber bytesNumber = node.ContainsKey("bytes") ? (node["bytes"] as JsonNumber) : null;
+                    JsonNumber mtimeNumber = node.ContainsKey("mtimeUtcTicks") ? (node["mtimeUtcTicks"] as JsonNumber) : null;
                     // NumberStyles.None admits digits only, with no sign, spaces or decimal point,
                     // so negative sizes or ticks make the whole cache corrupt. Values above
                     // Int64.MaxValue fail the parse the same way.
